@@ -26,7 +26,7 @@ namespace Telnorex.ResourceWorkers
         public const string NpcPrefabName = "TelnorexOreWorker";
         private const string RpcPrefix = "TelnorexRW_v1_";
         private const int WorkerCoinCost = 500;
-        private static readonly string[] DefaultOfferLines = { "copper|Kupfererz|CopperOre|Coins|50|20|600", "tin|Zinnerz|TinOre|Coins|50|20|600", "iron|Eisenschrott|IronScrap|Coins|100|20|1200", "silver|Silbererz|SilverOre|Coins|150|20|1800", "blackmetal|Schwarzmetallschrott|BlackMetalScrap|Coins|200|20|2400" };
+        internal static readonly string[] DefaultOfferLines = { "copper|Kupfererz|CopperOre|Coins|50|20|600", "tin|Zinnerz|TinOre|Coins|50|20|600", "iron|Eisenschrott|IronScrap|Coins|100|20|1200", "silver|Silbererz|SilverOre|Coins|150|20|1800", "blackmetal|Schwarzmetallschrott|BlackMetalScrap|Coins|200|20|2400" };
 
         private static ResourceWorkersPlugin _instance;
         private static ZRoutedRpc _registeredRpc;
