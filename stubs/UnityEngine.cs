@@ -17,7 +17,8 @@ namespace UnityEngine
         private string _name = "";
         internal bool m_destroyed;
 
-        public Object() { lock (All) All.Add(this); }
+        public Object() => Track();
+        internal void Track() { lock (All) All.Add(this); }
         public virtual string name { get => _name; set => _name = value; }
 
         public static bool operator ==(Object a, Object b)
@@ -153,6 +154,7 @@ namespace UnityEngine
             var copy = (Component)MemberwiseClone();
             copy.m_gameObject = owner;
             copy.m_destroyed = false;
+            copy.Track();
             return copy;
         }
     }
