@@ -371,7 +371,7 @@ internal static class Program
                 break;
             case "quit":
                 UnityEngine.Object.Destroy(_plugin.gameObject);
-                Console.WriteLine("Unloaded; patched methods left: " + Harmony.GetAllPatchedMethods().Count());
+                Console.WriteLine("Unloaded; patched methods left: " + Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Count > 0));
                 _quit = true;
                 break;
             default: Console.WriteLine("Unknown command."); break;
