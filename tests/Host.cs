@@ -26,11 +26,14 @@ public sealed class Host : IDisposable
     }
 
     public static Host Server(string dir) => new Host(dir, "server", "Midgard", "0");
+    private string _port;
     public Host Client(string name = "Ragnar", string id = "steam_1")
-        => new Host(Dir, "client", Expect("listening on port").Split(' ').Last(), name, id).Wait("Connected to server");
+        => new Host(Dir, "client", _port ??= Expect("listening on port").Split(' ').Last(), name, id).Wait("Connected to server");
 
     public string Cfg => Path.Combine(Dir, "run", "server", "config", "de.telnorex.valheim.resourceworkers.cfg");
     public string Data(string file, string side = "server") => Path.Combine(Dir, "run", side, "config", "IxmeVik", file);
+
+    public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
 
     public Host Send(params string[] commands) { foreach (var c in commands) _process.StandardInput.WriteLine(c); return this; }
 
@@ -67,6 +70,14 @@ public sealed class Host : IDisposable
         Send("spawn Coins 600", "spawn CopperOre", "build", "interact").Wait("Built").Wait("Interact: True");
         for (int i = 0; i < 100 && !Block("screen").Contains("Kosten:"); i++) Thread.Sleep(100);
         return this;
+    }
+
+    /// <summary>Repeats screen until it shows the text.</summary>
+    public string ScreenWith(string text)
+    {
+        for (int i = 0; i < 150; i++) { var screen = Block("screen"); if (screen.Contains(text)) return screen; Thread.Sleep(200); }
+        Assert.Fail("screen never showed '" + text + "'");
+        return null;
     }
 
     public void Dispose() { try { _process.Kill(true); } catch (InvalidOperationException) { } }
