@@ -25,7 +25,16 @@ public sealed class Host : IDisposable
         _process.BeginOutputReadLine();
     }
 
-    public static Host Server(string dir) => new Host(dir, "server", "Midgard", "0");
+    /// <summary>A server in a new folder; offer slots given here fill its .cfg before it starts, the rest empty.</summary>
+    public static Host Server(params string[] slots)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rw-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "run", "server", "config", "IxmeVik"));
+        if (slots.Length > 0)
+            File.WriteAllText(Path.Combine(dir, "run", "server", "config", "de.telnorex.valheim.resourceworkers.cfg"), "[02 Admin - Rohstoffauftraege]\n"
+                + string.Concat(slots.Concat(Enumerable.Repeat("", 10 - slots.Length)).Select((s, i) => "Auftrag " + (i + 1).ToString("00") + " = " + s + "\n")));
+        return new Host(dir, "server", "Midgard", "0");
+    }
     private string _port;
     public Host Client(string name = "Ragnar", string id = "steam_1")
         => new Host(Dir, "client", _port ??= Expect("listening on port").Split(' ').Last(), name, id).Wait("Connected to server");

@@ -7,18 +7,6 @@ using Xunit;
 /// <summary>Each job of the mod, run through the example's server and client as a player would.</summary>
 public class JobTests
 {
-    private static string NewDir() { var d = Path.Combine(Path.GetTempPath(), "rw-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
-
-    /// <summary>A server whose .cfg holds these offer slots before it starts.</summary>
-    private static Host ServerWithSlots(params string[] slots)
-    {
-        string dir = NewDir();
-        Directory.CreateDirectory(Path.Combine(dir, "run", "server", "config"));
-        File.WriteAllText(Path.Combine(dir, "run", "server", "config", "de.telnorex.valheim.resourceworkers.cfg"),
-            "[02 Admin - Rohstoffauftraege]\n" + string.Concat(slots.Concat(Enumerable.Repeat("", 10 - slots.Length)).Select((s, i) => "Auftrag " + (i + 1).ToString("00") + " = " + s + "\n")));
-        return Host.Server(dir);
-    }
-
     private static void SetSlot(Host server, int slot, string value)
     {
         File.WriteAllText(server.Cfg, Regex.Replace(File.ReadAllText(server.Cfg), "Auftrag " + slot.ToString("00") + " = .*", "Auftrag " + slot.ToString("00") + " = " + value));
@@ -30,7 +18,7 @@ public class JobTests
     [Fact]
     public void LoadBindsConfigCreatesDataFolderAndPatches()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         server.Wait("ist READY");
         string cfg = File.ReadAllText(server.Cfg);
         foreach (var key in new[] { "Fensterskalierung = 1", "Anzeigedauer Sekunden = 6", "Position X Prozent = 50", "Position Y Prozent = 50", "Skalierung = 1", "Vorschau anzeigen = false", "Auftrag 01 = copper|Kupfererz|CopperOre|Coins|50|20|600", "Auftrag 10 = " })
@@ -43,7 +31,7 @@ public class JobTests
     [Fact]
     public void StandIsRegisteredForCoinsAndRestyled()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client();
         client.Send("spawn Coins 499", "build").Wait("Missing requirements: 500 Coins");
         client.Send("spawn Coins 1", "build").Wait("Built Telnorex Erzmarktstand");
@@ -62,7 +50,7 @@ public class JobTests
     [Fact]
     public void HoverAndInteractOpenTheWindowWhileOtherTradersStayVanilla()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client().AtOpenStand();
         string screen = client.Block("screen");
         Assert.Contains("cursor visible, lock None, input blocked", screen);
@@ -74,7 +62,7 @@ public class JobTests
     [Fact]
     public void RpcsAreRegisteredWhenTheGameStarts()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         server.Wait("Game started.");
         server.Wait("Telnorex RPC-Handler registriert.");
     }
@@ -82,7 +70,7 @@ public class JobTests
     [Fact]
     public void StatusListsTheServersOffersAndMarksUndiscovered()
     {
-        using var server = ServerWithSlots("copper|Kupfererz|CopperOre|Coins|50|20|600", "tin|Zinnerz|TinOre|Coins|70|25|1200");
+        using var server = Host.Server("copper|Kupfererz|CopperOre|Coins|50|20|600", "tin|Zinnerz|TinOre|Coins|70|25|1200");
         using var client = server.Client().AtOpenStand();
         string screen = client.Block("screen");
         Assert.Contains("button \"Kupfererz\"", screen);
@@ -100,7 +88,7 @@ public class JobTests
     [Fact]
     public void StartingAnOrderPaysAndIsRecordedByTheServer()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client().AtOpenStand();
         client.Send("click AUFTRAG STARTEN").Wait("Bergarbeiter beauftragt. Er macht sich auf den Weg!");
         server.Wait("Auftrag erstellt fuer Peer platform:steam_1: Kupfererz");
@@ -114,7 +102,7 @@ public class JobTests
     [Fact]
     public void RejectedOrderIsRefunded()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client().AtOpenStand();
         SetSlot(server, 1, "copper|Kupfererz|CopperOre|Coins|60|20|600");
         client.Send("click AUFTRAG STARTEN", "wait 1");
@@ -126,7 +114,7 @@ public class JobTests
     [Fact]
     public void FinishedOrderIsClaimedOnceWithNoticeAndTravel()
     {
-        using var server = ServerWithSlots(Quick);
+        using var server = Host.Server(Quick);
         using var client = server.Client().AtOpenStand();
         client.Send("click AUFTRAG STARTEN").Wait("Er macht sich auf den Weg!");
         client.Send("wait 2.9");
@@ -149,7 +137,7 @@ public class JobTests
     [Fact]
     public void NoticePreviewShowsAtTheConfiguredPlaceAndResetsItself()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client();
         string cfg = Path.Combine(client.Dir, "run", "client-steam_1", "config", "de.telnorex.valheim.resourceworkers.cfg");
         File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Vorschau anzeigen = false", "Vorschau anzeigen = true").Replace("Position X Prozent = 50", "Position X Prozent = 0").Replace("Skalierung = 1", "Skalierung = 1.5"));
@@ -161,7 +149,7 @@ public class JobTests
     [Fact]
     public void AdminOfferSlotsAreParsedMigratedAndSyncedToClients()
     {
-        using var server = ServerWithSlots("copper|Kupfererz|CopperOre|Wood|50|20|600", "tin|Zinnerz|TinOre|40|25|900", "tin|Doppelt|TinOre|Coins|1|1|1",
+        using var server = Host.Server("copper|Kupfererz|CopperOre|Wood|50|20|600", "tin|Zinnerz|TinOre|40|25|900", "tin|Doppelt|TinOre|Coins|1|1|1",
             "iron|Eisen|IronScrap|Coins|x|20|600", "bad|Falsch|NoSuchOre|Coins|5|5|5", "silver|Silber|SilverOre|Coins|5");
         using var client = server.Client().AtOpenStand();
         server.Wait("Standardauftrag 1 von Holz auf Coins migriert.");
@@ -179,7 +167,7 @@ public class JobTests
     [Fact]
     public void AllInvalidSlotsGiveTheDefaults()
     {
-        using var server = ServerWithSlots("x", "", "", "", "");
+        using var server = Host.Server("x", "", "", "", "");
         using var client = server.Client().AtOpenStand();
         server.Wait("Standardauftraege werden verwendet");
         Assert.Contains("[X] Schwarzmetallschrott", client.Block("screen"));
@@ -188,7 +176,7 @@ public class JobTests
     [Fact]
     public void WindowClosesBySchliessenEscapeAndDistance()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client().AtOpenStand();
         foreach (var close in new[] { "click Schliessen", "esc", "move 0 10.1" })
         {
@@ -204,7 +192,7 @@ public class JobTests
     [Fact]
     public void UnloadClosesTheWindowAndRemovesThePatches()
     {
-        using var server = Host.Server(NewDir());
+        using var server = Host.Server();
         using var client = server.Client().AtOpenStand();
         client.Send("quit").Wait("Unloaded; patched methods left: 0");
     }

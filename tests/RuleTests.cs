@@ -9,13 +9,9 @@ public class RuleTests
 {
     private static Host Server(string jobsFile = null)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "rw-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dir, "run", "server", "config", "IxmeVik"));
-        File.WriteAllText(Path.Combine(dir, "run", "server", "config", "de.telnorex.valheim.resourceworkers.cfg"),
-            "[02 Admin - Rohstoffauftraege]\nAuftrag 01 = copper|Kupfererz|CopperOre|Coins|50|20|4\n"
-            + string.Concat(Enumerable.Range(2, 8).Select(i => "Auftrag " + i.ToString("00") + " = o" + i + "|Erz " + i + "|TinOre|Wood|5|5|60\n")));
-        if (jobsFile != null) File.WriteAllText(Path.Combine(dir, "run", "server", "config", "IxmeVik", "jobs-Midgard.json"), jobsFile);
-        return Host.Server(dir);
+        var server = Host.Server(new[] { "copper|Kupfererz|CopperOre|Coins|50|20|4" }.Concat(Enumerable.Range(2, 8).Select(i => "o" + i + "|Erz " + i + "|TinOre|Wood|5|5|60")).ToArray());
+        if (jobsFile != null) File.WriteAllText(server.Data("jobs-Midgard.json"), jobsFile);
+        return server;
     }
 
     private static string Job(string id) => "{\"Claimed\":false,\"FinishAtUtc\":0,\"Issued\":false,\"Owner\":\"platform:other\",\"ReceiptId\":\"" + id + "\",\"RequestId\":\"" + id + "\",\"RewardCount\":1,\"RewardName\":\"Erz\",\"RewardPrefab\":\"TinOre\"}";
