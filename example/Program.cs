@@ -151,6 +151,7 @@ internal static class Program
         {
             var piece = Prefab(name);
             Textured(Child(piece, "New"), name);
+            if (name == "piece_chest_treasure") { var worn = Child(piece, "Worn"); Textured(worn, name); worn.SetActive(false); }
             ZNetScene.instance.AddPrefab(piece);
         }
     }

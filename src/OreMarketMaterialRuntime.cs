@@ -82,6 +82,7 @@ namespace Telnorex.ResourceWorkers {
                 var child = source.GetChild(i);
                 var copyChild = new GameObject(child.name).transform;
                 copyChild.SetParent(target, false);
+                copyChild.gameObject.SetActive(child.gameObject.activeSelf);
                 copied += CopyModelMeshes(child, copyChild, false);
             }
 

@@ -44,6 +44,7 @@ public class JobTests
         Assert.Contains("CanopyFrontSlope (0.00, 2.72, -0.52) [MeshRenderer shown wood_roof_mat RGBA(1.000, 1.000, 1.000, 1.000)]", look);
         Assert.Contains("OreStone (-2.62, 0.16, -2.18) [MeshRenderer shown wood_beam_26_mat RGBA(0.780, 0.760, 0.720, 1.000)]", look);
         Assert.Contains("TelnorexVanillaDecoration_TreasureChestRight (0.82, 0.91, -0.86)", look);
+        Assert.Contains("  Worn (0.00, 0.00, 0.00) inactive [MeshRenderer shown piece_chest_treasure_mat", look);
         Assert.Contains("[MeshRenderer shown Tankard_mat", look);
     }
 
