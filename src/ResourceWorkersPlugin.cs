@@ -999,7 +999,7 @@ namespace Telnorex.ResourceWorkers
 
         private static bool IsFromServer(long sender)
         {
-            return ZRoutedRpc.instance != null && sender == GetServerPeerId();
+            return ZRoutedRpc.instance != null && (sender == GetServerPeerId() || ZNet.instance != null && ZNet.instance.IsServer() && sender == ZRoutedRpc.instance.m_id);
         }
 
         private bool NearNpc(long sender, ZDOID workerId)
