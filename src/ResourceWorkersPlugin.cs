@@ -798,11 +798,11 @@ namespace Telnorex.ResourceWorkers
                 {
                     SendStartResult(sender, requestId, false, "Ungueltige Auftragsdaten."); return;
                 }
-                if (!NearNpc(sender, workerId)) { SendStartResult(sender, requestId, false, "Du bist nicht in Reichweite des Bergarbeiters."); return; }
                 EnsureServerData();
                 string owner = GetStableOwner(sender);
                 var existing = _serverSave.Jobs.FirstOrDefault(x => x.Owner == owner && x.RequestId == requestId);
                 if (existing != null) { SendStartResult(sender, requestId, true, "Auftrag bereits erfasst."); SendStatus(sender); return; }
+                if (!NearNpc(sender, workerId)) { SendStartResult(sender, requestId, false, "Du bist nicht in Reichweite des Bergarbeiters."); return; }
                 var offer = _serverOffers.Offers.FirstOrDefault(o => o.Id == offerId);
                 if (offer == null || !IsOfferValid(offer) || offer.WoodCost != woodCost || !string.Equals(GetPaymentPrefab(offer), paymentPrefab, StringComparison.Ordinal))
                 { SendStartResult(sender, requestId, false, "Angebot ungueltig oder inzwischen geaendert."); return; }
