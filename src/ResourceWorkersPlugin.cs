@@ -370,12 +370,12 @@ namespace Telnorex.ResourceWorkers
                 // forward interaction box. Do not disable the character collider itself.
                 var hitbox=clone.AddComponent<BoxCollider>(); hitbox.center=new Vector3(0f,1.0f,-0.78f); hitbox.size=new Vector3(2.9f,1.25f,0.4f);
                 AttachDecorativePickaxe(clone, pm);
-                var offerCost = new PieceConfig { Name = "Telnorex Erzmarktstand", Description = "Fester Marktstand mit Erzarbeiter. Zeigt Auftraege, Restzeit und Abholung.", PieceTable = "_HammerPieceTable", Category = "Misc" };
-                offerCost.AddRequirement("Coins", WorkerCoinCost, true); var coinPrefab = pm.GetPrefab("Coins"); var coinDrop = coinPrefab != null ? coinPrefab.GetComponent<ItemDrop>() : null; if (coinDrop != null) offerCost.Icon = coinDrop.m_itemData.GetIcon();
+                var pieceConfig = new PieceConfig { Name = "Telnorex Erzmarktstand", Description = "Fester Marktstand mit Erzarbeiter. Zeigt Auftraege, Restzeit und Abholung.", PieceTable = "_HammerPieceTable", Category = "Misc" };
+                pieceConfig.AddRequirement("Coins", WorkerCoinCost, true); var coinPrefab = pm.GetPrefab("Coins"); var coinDrop = coinPrefab != null ? coinPrefab.GetComponent<ItemDrop>() : null; if (coinDrop != null) pieceConfig.Icon = coinDrop.m_itemData.GetIcon();
                 if (!_pieceAdded)
                 {
                     // Jotunn's clone-specific constructors are obsolete; PieceConfig makes this registration explicit.
-                    var pieceRegistered = PieceManager.Instance.AddPiece(new CustomPiece(clone, false, offerCost));
+                    var pieceRegistered = PieceManager.Instance.AddPiece(new CustomPiece(clone, false, pieceConfig));
                     if (!pieceRegistered) { Logger.LogError("Bauhammer-Registrierung schlug fehl: " + NpcPrefabName); return; }
                     _pieceAdded = true;
                 }
@@ -425,8 +425,8 @@ namespace Telnorex.ResourceWorkers
                 Transform hand = FindHand(worker.transform);
                 Transform model = source.transform.Find("model");
                 if (hand == null || model == null) { Logger.LogWarning("Spitzhacke nur kosmetisch: Hand/Modell nicht gefunden; NPC bleibt nutzbar."); return; }
-                var holsteredPick=UnityEngine.Object.Instantiate(model.gameObject, hand, false); holsteredPick.name="TelnorexPickaxeVisual"; holsteredPick.transform.localPosition=Vector3.zero; holsteredPick.transform.localRotation=Quaternion.Euler(0,90,90);
-                foreach(var c in holsteredPick.GetComponentsInChildren<Collider>(true))c.enabled=false; foreach(var r in holsteredPick.GetComponentsInChildren<Rigidbody>(true))r.isKinematic=true;
+                var pickaxeVisual=UnityEngine.Object.Instantiate(model.gameObject, hand, false); pickaxeVisual.name="TelnorexPickaxeVisual"; pickaxeVisual.transform.localPosition=Vector3.zero; pickaxeVisual.transform.localRotation=Quaternion.Euler(0,90,90);
+                foreach(var c in pickaxeVisual.GetComponentsInChildren<Collider>(true))c.enabled=false; foreach(var r in pickaxeVisual.GetComponentsInChildren<Rigidbody>(true))r.isKinematic=true;
                 Logger.LogInfo("Spitzhacken-Modell am NPC befestigt.");
             }
             catch (Exception e) { Logger.LogWarning("Spitzhacken-Dekoration fehlgeschlagen: " + e.Message); }
@@ -905,7 +905,7 @@ namespace Telnorex.ResourceWorkers
                 bool jobReady = job != null && job.FinishAtUtc <= _serverClockAtResponse;
                 // Announce only when this polling client actually transitions from a visibly active order to
                 // ready. Guard across dialog close/reopen, reconnect to the same character, and polling races.
-                if (job != null && jobReady && !_receiptsContainsNotification(job.RequestId))
+                if (job != null && jobReady && !HasRecordedCompletionNotice(job.RequestId))
                 {
                     RecordCompletionNotice(job.RequestId);
                     _returnNoticePending = "Der Erzarbeiter ist zurueckgekehrt und hat deinen Auftrag bearbeitet! Deine Erze stehen am Marktstand zur Abholung bereit.";
@@ -1102,7 +1102,7 @@ namespace Telnorex.ResourceWorkers
             else SafeWriteJson(path, _pending);
         }
 
-        private bool _receiptsContainsNotification(string jobId)
+        private bool HasRecordedCompletionNotice(string jobId)
         {
             LoadLocalDataIfNecessary();
             return _receipts != null && _receipts.NotifiedJobs != null && _receipts.NotifiedJobs.Contains(jobId);
