@@ -985,8 +985,7 @@ namespace Telnorex.ResourceWorkers
             if (_pending == null) return;
             string refundPrefab = string.IsNullOrWhiteSpace(_pending.PaymentPrefab) ? "Wood" : _pending.PaymentPrefab;
             int refundAmount = _pending.PaymentAmount > 0 ? _pending.PaymentAmount : _pending.WoodCost;
-            bool ok = TryAddItems(refundPrefab, refundAmount);
-            if (!ok) { _notice = "Erstattung offen! Inventar leeren, dann erneut am Marktstand versuchen."; return; }
+            if (!TryAddItems(refundPrefab, refundAmount)) { _notice = "Erstattung offen! Inventar leeren, dann erneut am Marktstand versuchen."; return; }
             _pending = null; SavePending(); _notice = "Bezahlung erfolgreich erstattet."; SendStatusRequest();
         }
 
